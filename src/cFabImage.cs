@@ -446,8 +446,8 @@ if (XSharp.Core.Functions.FWrite((System.IntPtr)hFile, XSharp.Core.Functions.DW2
 lImgOk = false;
 
 }
-// The file is then copied from its start, so the signature bytes already written appear again in
-// the copied data.
+// The copy goes on from byte 6, where the read above stopped, so the result is the bitmap file with
+// its size field set to the file's length.
 while (XSharp.Core.Functions.FEof((System.IntPtr)hImg) == false) {
 if ((nRead = XSharp.RT.Functions.FRead3((System.IntPtr)hImg, (System.IntPtr)pMem, 32000U)) == 0U && XSharp.Core.Functions.FEof((System.IntPtr)hImg) == false) {
 lImgOk = false;
