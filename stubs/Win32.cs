@@ -10,16 +10,11 @@ namespace VOWin32APILibrary {
     [StructLayout(LayoutKind.Sequential)]
     public struct _WINBITMAPINFOHEADER {
         public uint biSize;
-        public int biWidth;
-        public int biHeight;
-        public ushort biPlanes;
-        public ushort biBitCount;
-        public uint biCompression;
-        public uint biSizeImage;
-        public int biXPelsPerMeter;
-        public int biYPelsPerMeter;
-        public uint biClrUsed;
-        public uint biClrImportant;
+        public int biWidth, biHeight;
+        public ushort biPlanes, biBitCount;
+        public uint biCompression, biSizeImage;
+        public int biXPelsPerMeter, biYPelsPerMeter;
+        public uint biClrUsed, biClrImportant;
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct _WINBITMAPINFO {
@@ -30,16 +25,12 @@ namespace VOWin32APILibrary {
     public struct _WINBITMAPFILEHEADER {
         public ushort bfType;
         public uint bfSize;
-        public ushort bfReserved1;
-        public ushort bfReserved2;
+        public ushort bfReserved1, bfReserved2;
         public uint bfOffBits;
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct _winRECT {
-        public int left;
-        public int top;
-        public int right;
-        public int bottom;
+        public int left, top, right, bottom;
     }
     /// <summary>What a DC of this stand-in holds.</summary>
     public unsafe struct DeviceContext {
