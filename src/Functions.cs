@@ -81,6 +81,10 @@ namespace QuanoTro_VoTools_PaintLib {
         public static unsafe void DIBDelete(void* pDIB) {
             XSharp.RT.Functions.MemFree((IntPtr)pDIB);
         }
+        /// <summary>The info header and colour table: where the bits start.</summary>
+        private static unsafe int DIBHeaderSize(_WINBITMAPINFOHEADER* h) {
+            return (int)h->biSize + 4 * Classmate_Gui.Functions.DIBColors(h);
+        }
         private static unsafe int DIBBitsSize(_WINBITMAPINFOHEADER* h) {
             if (h->biSizeImage != 0) {
                 return (int)h->biSizeImage;
@@ -92,11 +96,12 @@ namespace QuanoTro_VoTools_PaintLib {
         /// </summary>
         public static unsafe void DIBSaveAs(void* pDIB, __Psz pFile) {
             _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
-            int l = (int)h->biSize + 4 * Classmate_Gui.Functions.DIBColors(h) + DIBBitsSize(h);
+            int nHead = DIBHeaderSize(h);
+            int l = nHead + DIBBitsSize(h);
             _WINBITMAPFILEHEADER oHead = default;
             oHead.bfType = 19778;
             oHead.bfSize = (uint)(sizeof(_WINBITMAPFILEHEADER) + l);
-            oHead.bfOffBits = (uint)(sizeof(_WINBITMAPFILEHEADER) + l - DIBBitsSize(h));
+            oHead.bfOffBits = (uint)(sizeof(_WINBITMAPFILEHEADER) + nHead);
             try {
                 using (FileStream oFile = File.Create(XSharp.RT.Functions.Psz2String(pFile))) {
                     oFile.Write(new ReadOnlySpan<byte>(&oHead, sizeof(_WINBITMAPFILEHEADER)));
@@ -113,7 +118,7 @@ namespace QuanoTro_VoTools_PaintLib {
         }
         public static unsafe void DIBStretchDrawDC(void* pDIB, void* hDC, int nX, int nY, int nWidth, int nHeight) {
             _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
-            byte* pBits = (byte*)pDIB + h->biSize + 4 * Classmate_Gui.Functions.DIBColors(h);
+            byte* pBits = (byte*)pDIB + DIBHeaderSize(h);
             // 0 is DIB_RGB_COLORS and 0x00CC0020 SRCCOPY.
             VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, 0, 0, h->biWidth, Math.Abs(h->biHeight), pBits, (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
         }

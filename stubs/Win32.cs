@@ -2,7 +2,7 @@
 // plain stand-in that draws nothing: a DC is a DeviceContext in native memory that keeps what was done to it.
 // Resources are the manifest resources of the loaded assemblies; a bitmap resource is a packed DIB.
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -41,7 +41,7 @@ namespace VOWin32APILibrary {
         public void* hDrawPalette; // the palette selected when it ran
     }
     public static unsafe class Functions {
-        private static readonly ConcurrentDictionary<string, IntPtr> oResources = new ConcurrentDictionary<string, IntPtr>();
+        private static readonly Dictionary<string, IntPtr> oResources = new Dictionary<string, IntPtr>();
         public static void* CreateDC(XSharp.__Psz pDriver, XSharp.__Psz pDevice, XSharp.__Psz pPort, void* pInitData) {
             DeviceContext* pDC = (DeviceContext*)XSharp.RT.Functions.MemAlloc((uint)sizeof(DeviceContext));
             pDC->nBitsPixel = 32;
@@ -88,18 +88,21 @@ namespace VOWin32APILibrary {
         /// <summary>The handle of the manifest resource of that name in a loaded assembly: its size, then its bytes.</summary>
         public static void* FindResource(void* hInstance, XSharp.__Psz pName, XSharp.__Psz pType) {
             string cName = XSharp.RT.Functions.Psz2String(pName);
-            using Stream oStream = AppDomain.CurrentDomain.GetAssemblies().Where(oAssembly => !oAssembly.IsDynamic).Select(oAssembly => oAssembly.GetManifestResourceStream(cName)).FirstOrDefault(o => o != null);
-            if (oStream == null) {
-                return null;
+            lock (oResources) {
+                if (!oResources.TryGetValue(cName, out IntPtr p)) {
+                    using Stream oStream = AppDomain.CurrentDomain.GetAssemblies().Where(oAssembly => !oAssembly.IsDynamic).Select(oAssembly => oAssembly.GetManifestResourceStream(cName)).FirstOrDefault(o => o != null);
+                    if (oStream == null) {
+                        return null;
+                    }
+                    byte[] aBytes = new byte[oStream.Length];
+                    oStream.ReadExactly(aBytes);
+                    p = XSharp.RT.Functions.MemAlloc((uint)aBytes.Length + 4U);
+                    *(uint*)p = (uint)aBytes.Length;
+                    Marshal.Copy(aBytes, 0, p + 4, aBytes.Length);
+                    oResources[cName] = p;
+                }
+                return (void*)p;
             }
-            return (void*)oResources.GetOrAdd(cName, _ => {
-                byte[] aBytes = new byte[oStream.Length];
-                oStream.ReadExactly(aBytes);
-                IntPtr p = XSharp.RT.Functions.MemAlloc((uint)aBytes.Length + 4U);
-                *(uint*)p = (uint)aBytes.Length;
-                Marshal.Copy(aBytes, 0, p + 4, aBytes.Length);
-                return p;
-            });
         }
         public static void* LoadResource(void* hInstance, void* hResInfo) => hResInfo;
         public static void* LockResource(void* hResData) => (byte*)hResData + 4;
