@@ -17,12 +17,8 @@ namespace QuanoTro_VoTools_PaintLib {
             XSharp.RT.Functions.MemFree(pLastErrorMsg);
             pLastErrorMsg = XSharp.RT.Functions.StringAlloc(cMessage);
         }
-        public static int CAPaintLastError() {
-            return nLastError;
-        }
-        public static __Psz CAPaintLastErrorMsg() {
-            return new __Psz(pLastErrorMsg);
-        }
+        public static int CAPaintLastError() => nLastError;
+        public static __Psz CAPaintLastErrorMsg() => new __Psz(pLastErrorMsg);
         /// <summary>
         /// A bitmap file keeps its DIB as it is; any other format is decoded into a 32-bit bottom-up DIB.
         /// </summary>
@@ -75,16 +71,10 @@ namespace QuanoTro_VoTools_PaintLib {
                 return DIBCreateFromPTR(p, aBytes.Length);
             }
         }
-        public static unsafe void* DIBGetInfo(void* pDIB) {
-            return pDIB;
-        }
-        public static unsafe void DIBDelete(void* pDIB) {
-            XSharp.RT.Functions.MemFree((IntPtr)pDIB);
-        }
+        public static unsafe void* DIBGetInfo(void* pDIB) => pDIB;
+        public static unsafe void DIBDelete(void* pDIB) => XSharp.RT.Functions.MemFree((IntPtr)pDIB);
         /// <summary>The info header and colour table: where the bits start.</summary>
-        private static unsafe int DIBHeaderSize(_WINBITMAPINFOHEADER* h) {
-            return (int)h->biSize + 4 * Classmate_Gui.Functions.DIBColors(h);
-        }
+        private static unsafe int DIBHeaderSize(_WINBITMAPINFOHEADER* h) => (int)h->biSize + 4 * Classmate_Gui.Functions.DIBColors(h);
         private static unsafe int DIBBitsSize(_WINBITMAPINFOHEADER* h) {
             if (h->biSizeImage != 0) {
                 return (int)h->biSizeImage;
@@ -112,15 +102,15 @@ namespace QuanoTro_VoTools_PaintLib {
                 SetLastError(3, e.Message);
             }
         }
-        public static unsafe void DIBShowExDC(void* pDIB, void* hDC, int nX, int nY) {
+        public static unsafe void DIBShowExDC(void* pDIB, void* hDC, int nX, int nY, int nStartCol, int nStartRow, int nWidth, int nHeight) {
             _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
-            DIBStretchDrawDC(pDIB, hDC, nX, nY, h->biWidth, Math.Abs(h->biHeight));
+            // Unscaled; nStartRow counts from the top, a bottom-up DIB's source rows from the bottom.
+            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, nStartCol, h->biHeight > 0 ? h->biHeight - nStartRow - nHeight : nStartRow, nWidth, nHeight, (byte*)pDIB + DIBHeaderSize(h), (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
         }
         public static unsafe void DIBStretchDrawDC(void* pDIB, void* hDC, int nX, int nY, int nWidth, int nHeight) {
             _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
-            byte* pBits = (byte*)pDIB + DIBHeaderSize(h);
             // 0 is DIB_RGB_COLORS and 0x00CC0020 SRCCOPY.
-            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, 0, 0, h->biWidth, Math.Abs(h->biHeight), pBits, (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
+            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, 0, 0, h->biWidth, Math.Abs(h->biHeight), (byte*)pDIB + DIBHeaderSize(h), (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
         }
     }
 }

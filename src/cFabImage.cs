@@ -116,13 +116,6 @@ if (pBMP == null) {
 return false;
 
 }
-if (lStretch) {
-QuanoTro_VoTools_PaintLib.Functions.DIBStretchDrawDC(this.pBMP, hDC, nX, nY, nWidth, nHeight);
-
-} else  {
-QuanoTro_VoTools_PaintLib.Functions.DIBShowExDC(this.pBMP, hDC, nX, nY);
-
-}
 _WINBITMAPINFOHEADER*pbInfo=(_WINBITMAPINFOHEADER*)this._BitmapInfoHeader;
 int lColors=Classmate_Gui.Functions.DIBColors(pbInfo);
 // Mode 3 is set for the scaled draw; the previous mode is restored once drawing is done.
@@ -197,8 +190,13 @@ nStartRow = (int)XSharp.RT.Functions.Min(nStartRow, pbInfo->biHeight - nHeight);
 nStartCol = (int)XSharp.RT.Functions.Min(nStartCol, pbInfo->biWidth - nWidth);
 
 } 
-// Whatever branch ran above, the final draw always stretches to the computed nWidth x nHeight.
+if (lStretch) {
 QuanoTro_VoTools_PaintLib.Functions.DIBStretchDrawDC(this.pBMP, hDC, nX, nY, nWidth, nHeight);
+
+} else  {
+QuanoTro_VoTools_PaintLib.Functions.DIBShowExDC(this.pBMP, hDC, nX, nY, nStartCol, nStartRow, nWidth, nHeight);
+
+}
 VOWin32APILibrary.Functions.SetStretchBltMode(hDC, nOldStretchMode);
 // Only a palette selected here is put back and deleted, which keeps the DC's original palette
 // selected afterwards.

@@ -37,7 +37,7 @@ namespace VOWin32APILibrary {
         public int nBitsPixel;
         public int nStretchMode;
         public void* hPalette;
-        public _winRECT rcDrawn; // the destination of the last StretchDIBits
+        public _winRECT rcDrawn, rcSource; // the destination and source of the last StretchDIBits
         public void* hDrawPalette; // the palette selected when it ran
     }
     public static unsafe class Functions {
@@ -82,6 +82,7 @@ namespace VOWin32APILibrary {
         public static int StretchDIBits(void* hDC, int nX, int nY, int nWidth, int nHeight, int nSrcX, int nSrcY, int nSrcWidth, int nSrcHeight, void* pBits, _WINBITMAPINFO* pInfo, uint nUsage, uint nRop) {
             DeviceContext* pDC = (DeviceContext*)hDC;
             pDC->rcDrawn = new _winRECT { left = nX, top = nY, right = nX + nWidth, bottom = nY + nHeight };
+            pDC->rcSource = new _winRECT { left = nSrcX, top = nSrcY, right = nSrcX + nSrcWidth, bottom = nSrcY + nSrcHeight };
             pDC->hDrawPalette = pDC->hPalette;
             return nSrcHeight;
         }

@@ -118,8 +118,9 @@ namespace QuanoTro.VoTools.PaintLib.Tests {
             Assert.Equal(new _winRECT { left = 10, top = 20, right = 210, bottom = 120 }, hDC->rcDrawn);
             Load(Bmp(100, 50)).Draw(hDC, 0, 0, 300, 200, lStretch: true, lRetain: true);
             Assert.Equal(new _winRECT { right = 300, bottom = 150 }, hDC->rcDrawn);
-            Load(Bmp(40, 30)).Draw(hDC, 0, 0, 1000, 1000);
-            Assert.Equal(new _winRECT { right = 40, bottom = 30 }, hDC->rcDrawn);
+            Load(Bmp(40, 30)).Draw(hDC, 0, 0, 1000, 10, 5, 5);
+            Assert.Equal(new _winRECT { right = 40, bottom = 10 }, hDC->rcDrawn);
+            Assert.Equal(new _winRECT { top = 15, right = 40, bottom = 25 }, hDC->rcSource);
             Load(Bmp(40, 30)).Draw(hDC, 0, 0, 0, 0, lStretch: true);
             Assert.Equal(new _winRECT { right = 40, bottom = 30 }, hDC->rcDrawn);
             VOWin32APILibrary.Functions.DeleteDC(hDC);
