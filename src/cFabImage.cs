@@ -18,7 +18,7 @@ namespace QuanoTro.VoTools.PaintLib {
                     return null;
 
                 }
-                return (void*)QuanoTro_VoTools_PaintLib.Functions.DIBGetInfo(this.pBMP);
+                return QuanoTro_VoTools_PaintLib.Functions.DIBGetInfo(this.pBMP);
 				
             }
         }
@@ -38,8 +38,7 @@ namespace QuanoTro.VoTools.PaintLib {
                     return 0;
 
                 } else  {
-                    _WINBITMAPINFOHEADER *h=(_WINBITMAPINFOHEADER *)_BitmapInfoHeader;
-                    return ((_WINBITMAPINFOHEADER*)h)->biHeight;
+                    return ((_WINBITMAPINFOHEADER*)_BitmapInfoHeader)->biHeight;
                 }
             }
         }
@@ -66,8 +65,7 @@ namespace QuanoTro.VoTools.PaintLib {
                     return 0;
 
                 } else  {
-                    _WINBITMAPINFOHEADER *h=(_WINBITMAPINFOHEADER *)_BitmapInfoHeader;
-                    return ((_WINBITMAPINFOHEADER*)h)->biWidth;
+                    return ((_WINBITMAPINFOHEADER*)_BitmapInfoHeader)->biWidth;
                 }
             }
         }
@@ -86,12 +84,11 @@ namespace QuanoTro.VoTools.PaintLib {
 /// </summary>
 public virtual unsafe cFabImage Clone() {
 cFabImage oImg=new cFabImage();
-string cTemp="";
 if (this.pBMP == null) {
 return oImg;
 
 }
-cTemp = Classmate_Function.Functions.cmGetTempFileName("", "");
+string cTemp=Classmate_Function.Functions.cmGetTempFileName("", "");
 this.Write2File(cTemp);
 oImg.LoadFromFile(cTemp);
 Classmate_Function.Functions.cmDeleteFile(cTemp);
@@ -149,10 +146,8 @@ if (lStretch) {
 nStartRow = (int)XSharp.RT.Functions.Min(nStartRow, pbInfo->biHeight);
 nStartCol = (int)XSharp.RT.Functions.Min(nStartCol, pbInfo->biWidth);
 if (lRetain) {
-int nNewHeight=0;
-int nNewWidth=0;
-nNewHeight = nHeight;
-nNewWidth = nWidth;
+int nNewHeight=nHeight;
+int nNewWidth=nWidth;
 if (pbInfo->biHeight > nHeight) {
 // Fitting by height: the width follows the image's aspect ratio, e.g. a 400x200 image in a 300x100
 // box gives 100*400/200 = 200 wide; if that still exceeds nWidth, the size is recomputed from the
@@ -305,15 +300,14 @@ XSharp.RT.Functions.FSeek((System.IntPtr)hFile, (int)nPos, 0);
 // Rejects a bfSize smaller than the file header, above int.MaxValue (it is later cast to int) or
 // larger than the bytes left between the current position and end of file, so the allocation and
 // read below never exceed the data actually present.
-if (head.bfSize < (uint)sizeof(_WINBITMAPFILEHEADER) || head.bfSize > int.MaxValue || (long)head.bfSize > nEnd - nPos) {
+if (head.bfSize < (uint)sizeof(_WINBITMAPFILEHEADER) || head.bfSize > int.MaxValue || head.bfSize > nEnd - nPos) {
 this.Repaint();
 return false;
 
 }
 l = (int)head.bfSize;
-void*pm=(void*)XSharp.RT.Functions.MemAlloc((uint)l);
-byte*p=(byte*)pm;
-if (pm == null) {
+byte*p=(byte*)(void*)XSharp.RT.Functions.MemAlloc((uint)l);
+if (p == null) {
 Classmate_Function.Functions.ThrowOutOfMemoryError("GUI");
 
 }
@@ -353,20 +347,19 @@ return false;
 uint l=VOWin32APILibrary.Functions.SizeofResource(oResourceID.HInstance, pRes);
 // The resource holds no file header, so one is built in front of it and DIBCreateFromPTR gets the
 // same layout as a bitmap file.
-void*pm=(void*)XSharp.RT.Functions.MemAlloc(l + (uint)sizeof(_WINBITMAPFILEHEADER));
-byte*p=(byte*)pm;
-if (pm == null) {
+byte*p=(byte*)(void*)XSharp.RT.Functions.MemAlloc(l + (uint)sizeof(_WINBITMAPFILEHEADER));
+if (p == null) {
 Classmate_Function.Functions.ThrowOutOfMemoryError("GUI");
 
 }
 _WINBITMAPFILEHEADER*pbi=(_WINBITMAPFILEHEADER*)p;
-((_WINBITMAPFILEHEADER*)pbi)->bfType = 19778;
-((_WINBITMAPFILEHEADER*)pbi)->bfSize = l + (uint)sizeof(_WINBITMAPFILEHEADER);
-((_WINBITMAPFILEHEADER*)pbi)->bfReserved1 = 0;
-((_WINBITMAPFILEHEADER*)pbi)->bfReserved2 = 0;
-((_WINBITMAPFILEHEADER*)pbi)->bfOffBits = (uint)sizeof(_WINBITMAPFILEHEADER);
+pbi->bfType = 19778;
+pbi->bfSize = l + (uint)sizeof(_WINBITMAPFILEHEADER);
+pbi->bfReserved1 = 0;
+pbi->bfReserved2 = 0;
+pbi->bfOffBits = (uint)sizeof(_WINBITMAPFILEHEADER);
 XSharp.RT.Functions.MemCopy((System.IntPtr)(p + sizeof(_WINBITMAPFILEHEADER)), (System.IntPtr)pLock, l);
-this.pBMP = QuanoTro_VoTools_PaintLib.Functions.DIBCreateFromPTR(p, (int)((_WINBITMAPFILEHEADER*)pbi)->bfSize);
+this.pBMP = QuanoTro_VoTools_PaintLib.Functions.DIBCreateFromPTR(p, (int)pbi->bfSize);
 XSharp.RT.Functions.MemFree((System.IntPtr)p);
 this.Repaint();
 return this.IsValid;
@@ -379,8 +372,7 @@ return this.IsValid;
 public virtual void Repaint() {
 if (oParent != null) {
 if (XSharp.RT.Functions.IsClassOf(XSharp.RT.Functions.ClassName(oParent), "cWindow")) {
-cWindow oParent=(cWindow)this.oParent;
-oParent.Repaint();
+((cWindow)this.oParent).Repaint();
 
 }
 
@@ -561,7 +553,7 @@ void*pcDevice=(void*)XSharp.RT.Functions.StringAlloc("DISPLAY");
 this.hDC = VOWin32APILibrary.Functions.CreateDC(new XSharp.__Psz((System.IntPtr)pcDevice), default(XSharp.__Psz), default(XSharp.__Psz), null);
 XSharp.RT.Functions.MemFree((System.IntPtr)pcDevice);
 // The rectangle lives in native memory and is not initialised here.
-this.rcClip = (_winRECT*)(void*)XSharp.RT.Functions.MemAlloc((uint)(sizeof(_winRECT)));
+this.rcClip = (_winRECT*)(void*)XSharp.RT.Functions.MemAlloc((uint)sizeof(_winRECT));
 this.lLineMode = false;
 
 
