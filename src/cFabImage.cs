@@ -114,7 +114,7 @@ return false;
 
 }
 _WINBITMAPINFOHEADER*pbInfo=(_WINBITMAPINFOHEADER*)this._BitmapInfoHeader;
-int lColors=Classmate_Gui.Functions.DIBColors(pbInfo);
+int nColors=Classmate_Gui.Functions.DIBColors(pbInfo);
 // Mode 3 is set for the scaled draw; the previous mode is restored once drawing is done.
 int nOldStretchMode=VOWin32APILibrary.Functions.SetStretchBltMode(hDC, 3);
 void*hPalette=null;
@@ -123,7 +123,7 @@ if ((hPalette = Classmate_Gui.Functions.DIBPalette((_WINBITMAPINFO*)pbInfo)) != 
 hOldPalette = VOWin32APILibrary.Functions.SelectPalette(hDC, hPalette, false);
 VOWin32APILibrary.Functions.RealizePalette(hDC);
 
-} else if (lColors == 0) {
+} else if (nColors == 0) {
 // An image without its own palette and with no colour table gets a halftone palette only when the
 // device has fewer than 24 bits per pixel.
 if (VOWin32APILibrary.Functions.GetDeviceCaps(hDC, 12) < 24) {
@@ -220,17 +220,17 @@ return false;
 
 }
 __Usual bOldError=XSharp.RT.Functions.ErrorBlock(new TrapErrorBlock());
-__Usual cTempFile=__Usual._NIL;
+__Usual cString=__Usual._NIL;
 try {
-cTempFile = XSharp.RT.Functions.Eval(bBlk);
+cString = XSharp.RT.Functions.Eval(bBlk);
 
 } catch  {
 }
 // The previous error block is restored before the result is examined, so the trap applies only to
 // the evaluation of the block.
 XSharp.RT.Functions.ErrorBlock((XSharp.Codeblock)bOldError);
-if (XSharp.RT.Functions.IsString(cTempFile)) {
-return this.LoadFromDynaString((string)cTempFile);
+if (XSharp.RT.Functions.IsString(cString)) {
+return this.LoadFromDynaString((string)cString);
 
 }
 return false;
@@ -352,14 +352,14 @@ if (p == null) {
 Classmate_Function.Functions.ThrowOutOfMemoryError("GUI");
 
 }
-_WINBITMAPFILEHEADER*pbi=(_WINBITMAPFILEHEADER*)p;
-pbi->bfType = 19778;
-pbi->bfSize = l + (uint)sizeof(_WINBITMAPFILEHEADER);
-pbi->bfReserved1 = 0;
-pbi->bfReserved2 = 0;
-pbi->bfOffBits = (uint)sizeof(_WINBITMAPFILEHEADER);
+_WINBITMAPFILEHEADER*pHead=(_WINBITMAPFILEHEADER*)p;
+pHead->bfType = 19778;
+pHead->bfSize = l + (uint)sizeof(_WINBITMAPFILEHEADER);
+pHead->bfReserved1 = 0;
+pHead->bfReserved2 = 0;
+pHead->bfOffBits = (uint)sizeof(_WINBITMAPFILEHEADER);
 XSharp.RT.Functions.MemCopy((System.IntPtr)(p + sizeof(_WINBITMAPFILEHEADER)), (System.IntPtr)pLock, l);
-this.pBMP = QuanoTro_VoTools_PaintLib.Functions.DIBCreateFromPTR(p, (int)pbi->bfSize);
+this.pBMP = QuanoTro_VoTools_PaintLib.Functions.DIBCreateFromPTR(p, (int)pHead->bfSize);
 XSharp.RT.Functions.MemFree((System.IntPtr)p);
 this.Repaint();
 return this.IsValid;
