@@ -103,14 +103,17 @@ namespace QuanoTro_VoTools_PaintLib {
             }
         }
         public static unsafe void DIBShowExDC(void* pDIB, void* hDC, int nX, int nY, int nStartCol, int nStartRow, int nWidth, int nHeight) {
-            _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
+            int nDIBHeight = ((_WINBITMAPINFOHEADER*)pDIB)->biHeight;
             // Unscaled; nStartRow counts from the top, a bottom-up DIB's source rows from the bottom.
-            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, nStartCol, h->biHeight > 0 ? h->biHeight - nStartRow - nHeight : nStartRow, nWidth, nHeight, (byte*)pDIB + DIBHeaderSize(h), (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
+            DIBDrawDC(pDIB, hDC, nX, nY, nWidth, nHeight, nStartCol, nDIBHeight > 0 ? nDIBHeight - nStartRow - nHeight : nStartRow, nWidth, nHeight);
         }
         public static unsafe void DIBStretchDrawDC(void* pDIB, void* hDC, int nX, int nY, int nWidth, int nHeight) {
             _WINBITMAPINFOHEADER* h = (_WINBITMAPINFOHEADER*)pDIB;
+            DIBDrawDC(pDIB, hDC, nX, nY, nWidth, nHeight, 0, 0, h->biWidth, Math.Abs(h->biHeight));
+        }
+        private static unsafe void DIBDrawDC(void* pDIB, void* hDC, int nX, int nY, int nWidth, int nHeight, int nSrcX, int nSrcY, int nSrcWidth, int nSrcHeight) {
             // 0 is DIB_RGB_COLORS and 0x00CC0020 SRCCOPY.
-            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, 0, 0, h->biWidth, Math.Abs(h->biHeight), (byte*)pDIB + DIBHeaderSize(h), (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
+            VOWin32APILibrary.Functions.StretchDIBits(hDC, nX, nY, nWidth, nHeight, nSrcX, nSrcY, nSrcWidth, nSrcHeight, (byte*)pDIB + DIBHeaderSize((_WINBITMAPINFOHEADER*)pDIB), (_WINBITMAPINFO*)pDIB, 0U, 0x00CC0020U);
         }
     }
 }
